@@ -1,0 +1,5 @@
+namespace HexpatSharp;
+
+internal enum Flow { Normal, Break, Continue, Return }
+
+internal enum TypeKind { Builtin, Struct, Enum, Bitfield, Alias }
