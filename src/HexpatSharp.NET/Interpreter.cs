@@ -22,6 +22,8 @@ internal sealed partial class Interpreter
     private int _depth;
     private long _steps;
     private int _line, _column;
+    private ulong _arrayIndex;
+    private bool? _mostSignificantFirst;
 
     // where a union is doing its members, which places tell where the union ends
     private readonly Dictionary<StructPattern, ulong> _unionEnds = [];
@@ -174,7 +176,7 @@ internal sealed partial class Interpreter
     {
         if (applyTransform && pattern.Transform != null)
         {
-            var result = CallNamedFunction(pattern.Transform, [Value.FromPattern(pattern)], _global, null);
+            var result = CallNamedFunction(pattern.Transform, [ValueOf(pattern, applyTransform: false)], _global, null);
             return Resolve(result, null);
         }
         switch (pattern)
@@ -1011,7 +1013,7 @@ internal sealed partial class Interpreter
         var scope = new Scope(NamespaceScope(decl.Namespace)) { ParentPattern = pattern.Parent, Namespace = decl.Namespace };
         BindTemplateArguments(decl.TemplateParams, type.Ref.TemplateArgs, scope, type.Scope, decl.Line);
         // Default: in big endian the first field is the most significant bit
-        pattern.MostSignificantFirst = pattern.Endian == Endian.Big;
+        pattern.MostSignificantFirst = _mostSignificantFirst ?? pattern.Endian == Endian.Big;
         int? declaredSize = null;
         foreach (var attribute in decl.Attributes)
         {
@@ -1195,6 +1197,7 @@ internal sealed partial class Interpreter
 
     private void PlaceElements(VarDecl d, ResolvedType elementType, Scope scope, ArrayPattern array, ulong limit)
     {
+        ulong outerIndex = _arrayIndex;
         switch (d.ArrayKind)
         {
             case ArrayKind.Sized:
@@ -1204,6 +1207,7 @@ internal sealed partial class Interpreter
                 for (ulong i = 0; i < count; i++)
                 {
                     Step();
+                    _arrayIndex = i;
                     array.Elements!.Add(PlaceType(elementType, $"[{i}]", scope));
                 }
                 break;
@@ -1213,6 +1217,7 @@ internal sealed partial class Interpreter
                 {
                     Step();
                     if ((ulong)array.Elements!.Count >= limit) throw Fail($"array is longer than {limit}; raise it with '#pragma array_limit'", d.Line);
+                    _arrayIndex = (ulong)array.Elements.Count;
                     array.Elements.Add(PlaceType(elementType, $"[{array.Elements.Count}]", scope));
                 }
                 break;
@@ -1224,6 +1229,7 @@ internal sealed partial class Interpreter
                     Step();
                     if ((ulong)array.Elements!.Count >= limit) throw Fail($"array is longer than {limit}; raise it with '#pragma array_limit'", d.Line);
                     ulong before = _cursor;
+                    _arrayIndex = (ulong)array.Elements.Count;
                     var element = PlaceType(elementType, $"[{array.Elements.Count}]", scope);
                     array.Elements.Add(element);
                     allZero = true;
@@ -1232,6 +1238,7 @@ internal sealed partial class Interpreter
                 break;
             }
         }
+        _arrayIndex = outerIndex;
     }
 
     private Pattern PlacePointer(VarDecl d, ResolvedType pointee, Scope scope, StructPattern? owner)

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Runtime.ExceptionServices;
 
 namespace HexpatSharp;
 
@@ -68,7 +69,7 @@ public static class Hexpat
 
             var interpreter = new Interpreter(data, options, result);
             result.Interpreter = interpreter;
-            interpreter.Run(program);
+            RunWithLargeStack(() => interpreter.Run(program));
         }
         catch (HexpatException ex)
         {
@@ -129,6 +130,21 @@ public static class Hexpat
             };
         }
         """;
+
+    // Each level of nested patterns takes stack, more so while an error unwinds through
+    // it, so the interpreter gets a stack deep enough for the largest '#pragma eval_depth'.
+    private static void RunWithLargeStack(Action action)
+    {
+        Exception? error = null;
+        var thread = new Thread(() =>
+        {
+            try { action(); }
+            catch (Exception ex) { error = ex; }
+        }, 1 << 30);
+        thread.Start();
+        thread.Join();
+        if (error != null) ExceptionDispatchInfo.Throw(error);
+    }
 
     private static void ApplyPragmas(Dictionary<string, string> pragmas, EvaluationOptions options)
     {

@@ -79,3 +79,17 @@ internal sealed class Scope(Scope? parent)
         return null;
     }
 }
+
+internal sealed class EnumDef
+{
+    public string Name = "";
+    public List<(string Name, Int128 Low, Int128 High)> Entries { get; } = [];
+
+    /// <summary>The name of the entry whose range holds <paramref name="value"/>, or null.</summary>
+    public string? NameOf(Int128 value)
+    {
+        foreach (var entry in Entries)
+            if (value >= entry.Low && value <= entry.High) return entry.Name;
+        return null;
+    }
+}

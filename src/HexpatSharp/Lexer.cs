@@ -232,11 +232,12 @@ public sealed class Lexer(string source)
     private string ReadEscaped(char delimiter)
     {
         var sb = new StringBuilder();
+        int line = _line, column = _pos - _lineStart + 1;
         _pos++; // opening
         while (true)
         {
             if (_pos >= _s.Length)
-                throw new HexpatException("unterminated string or character literal", _line, _pos - _lineStart + 1);
+                throw new HexpatException("unterminated string or character literal", line, column);
             var c = Peek();
             if (c == delimiter)
             {
