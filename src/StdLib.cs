@@ -116,7 +116,7 @@ internal static class StdLib
             };
             if (forceSign && value.Float >= 0) rendered = "+" + rendered;
         }
-        else if (numeric && kind is 'd' or 'x' or 'X' or 'o' or 'b' or 'B' or 'c')
+        else if (numeric && kind is 'd' or 'x' or 'X' or 'o' or 'b' or 'B' or 'c' || value.Kind == ValueKind.Integer && kind == '\0')
         {
             var integer = value.Kind == ValueKind.Float ? (Int128)value.Float : value.Integer;
             var negative = !value.Unsigned && integer < 0;

@@ -2,7 +2,7 @@ using HexpatSharp;
 
 namespace HexpatSharp.Tests;
 
-public class BuildTests
+public class EvaluateTests
 {
     [Fact]
     public void PlacesStructMembersInOrder()
