@@ -87,7 +87,7 @@ internal sealed partial class Interpreter
             "std::mem::read_string" => Value.FromString(Encoding.Latin1.GetString(SectionBytes(_main, (ulong)Int(0), (ulong)Int(1), where))),
             "std::mem::find_sequence_in_range" or "std::mem::find_string_in_range"
                 => FindInRange(Int(0), (ulong)Int(1), (ulong)Int(2), BytesOf(args[3..], at)),
-            "std::mem::align_to" => Int(0) == 0 ? throw Fail("division by zero", where) : Value.FromInt((Int(1) + Int(0) - 1) / Int(0) * Int(0), Arg(1).Unsigned),
+            "std::mem::align_to" => AlignTo(Int(0), Resolve(Arg(1), at), where),
             "std::mem::create_section" => CreateSection(Text(0)),
             "std::mem::delete_section" => Bool(_sections.Remove(SectionOf(Arg(0), where).Id)),
             "std::mem::get_section_size" => Unsigned((ulong)SectionOf(Arg(0), where).Data.Length),
@@ -120,8 +120,7 @@ internal sealed partial class Interpreter
             "std::core::get_bitfield_order" => Value.FromInt(_mostSignificantFirst ?? _endian == Endian.Big ? 1 : 0),
 
             "std::string::length" => Unsigned((ulong)Text(0).Length),
-            "std::string::at" => Int(1) >= 0 && Int(1) < Text(0).Length ? Value.FromChar(Text(0)[(int)Int(1)])
-                : throw Fail($"index {Int(1)} is outside the string", where),
+            "std::string::at" => CharAt(Text(0), Int(1), where),
             "std::string::substr" => Substring(Text(0), Int(1), Int(2), where),
             "std::string::find" => Value.FromInt(Text(0).IndexOf(Text(1), StringComparison.Ordinal)),
             "std::string::contains" => Bool(Text(0).Contains(Text(1), StringComparison.Ordinal)),
@@ -140,8 +139,8 @@ internal sealed partial class Interpreter
             "std::math::ceil" => Float(Math.Ceiling),
             "std::math::round" => Float(x => Math.Round(x, MidpointRounding.AwayFromZero)),
             "std::math::trunc" => Float(Math.Truncate),
-            "std::math::abs" => Resolve(Arg(0), at) is { Kind: ValueKind.Float } real ? Value.FromFloat(Math.Abs(real.Float))
-                : Value.FromInt(Int(0) < 0 ? -Int(0) : Int(0), Arg(0).Unsigned),
+            "std::math::abs" => Resolve(Arg(0), at) is var number && number.Kind == ValueKind.Float ? Value.FromFloat(Math.Abs(number.Float))
+                : Value.FromInt(ToInteger(number) is var integer && integer < 0 ? -integer : integer, number.Unsigned),
             "std::math::min" => Resolve(Compare(Arg(0), Arg(1)) <= 0 ? Arg(0) : Arg(1), at),
             "std::math::max" => Resolve(Compare(Arg(0), Arg(1)) >= 0 ? Arg(0) : Arg(1), at),
             "std::math::clamp" => Resolve(Compare(Arg(0), Arg(1)) < 0 ? Arg(1) : Compare(Arg(0), Arg(2)) > 0 ? Arg(2) : Arg(0), at),
@@ -202,6 +201,15 @@ internal sealed partial class Interpreter
         _mostSignificantFirst = mostSignificantFirst;
         return Value.Void;
     }
+
+    private Value AlignTo(Int128 alignment, Value value, Expr at)
+    {
+        if (alignment == 0) throw Fail("division by zero", at);
+        return Value.FromInt((ToInteger(value) + alignment - 1) / alignment * alignment, value.Unsigned);
+    }
+
+    private Value CharAt(string text, Int128 index, Expr at)
+        => index >= 0 && index < text.Length ? Value.FromChar(text[(int)index]) : throw Fail($"index {index} is outside the string", at);
 
     private Value Substring(string text, Int128 position, Int128 count, Expr at)
     {
