@@ -35,9 +35,10 @@ internal static class StdLib
 
     /// <summary>
     /// Formats <paramref name="format"/> with std::format rules: <c>{}</c> fields, optional
-    /// argument indices, and a width/precision/kind specifier after a colon.
+    /// argument indices, and a width/precision/kind specifier after a colon. An argument
+    /// given a specifier is first passed through <paramref name="read"/>.
     /// </summary>
-    public static string Format(string format, IReadOnlyList<Value> args, Func<Value, string> text)
+    public static string Format(string format, IReadOnlyList<Value> args, Func<Value, string> text, Func<Value, Value> read)
     {
         var builder = new StringBuilder();
         var next = 0;
@@ -63,7 +64,7 @@ internal static class StdLib
                 if (colon >= 0) { indexText = field[..colon]; spec = field[(colon + 1)..]; }
                 var index = indexText.Length > 0 ? int.Parse(indexText, CultureInfo.InvariantCulture) : next++;
                 if (index >= args.Count) throw new HexpatException($"the format string uses argument {index} but only {args.Count} were given", 0, 0);
-                builder.Append(FormatOne(args[index], spec, text));
+                builder.Append(FormatOne(spec.Length > 0 ? read(args[index]) : args[index], spec, text));
             }
             else if (c == '}')
             {

@@ -69,11 +69,12 @@ internal sealed partial class Interpreter
         Value Float(Func<double, double> function) => Value.FromFloat(function(Number(0)));
         Value Bool(bool value) => Value.FromBool(value);
         Value Unsigned(ulong value) => Value.FromUnsigned(value);
+        Value ReadScalar(Value value) => value.Pattern is ScalarPattern ? Resolve(value, at) : value;
 
         return name switch
         {
-            "std::print" or "std::println" => Log(StdLib.Format(Text(0), args[1..], FormatForText)),
-            "std::format" => Value.FromString(StdLib.Format(Text(0), args[1..], FormatForText)),
+            "std::print" or "std::println" => Log(StdLib.Format(Text(0), args[1..], FormatForText, ReadScalar)),
+            "std::format" => Value.FromString(StdLib.Format(Text(0), args[1..], FormatForText, ReadScalar)),
             "std::warning" => Log("warning: " + Text(0)),
             "std::error" => throw Fail(Text(0), where),
             "std::assert" => Truthy(Arg(0), where) ? Value.Void : throw Fail("assertion failed: " + Text(1), where),

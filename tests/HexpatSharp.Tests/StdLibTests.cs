@@ -23,6 +23,18 @@ public class StdLibTests
     }
 
     [Fact]
+    public void ASpecFormatsAReadFieldAsItsValue()
+    {
+        var log = Script.Log("""
+            u32 magic @ 0;
+            float f @ 4;
+            std::print("{:08X} {:.2f} {}", magic, f, f);
+            """, [0xDE, 0xAD, 0xBE, 0xEF, 0xCD, 0xCC, 0xCC, 0x3D]);
+
+        Assert.Equal(["EFBEADDE 0.10 0.1"], log);
+    }
+
+    [Fact]
     public void ErrorsStopTheScriptAtTheirLine()
     {
         var error = Script.Fail("u8 a;\n\nstd::error(\"bad header\");\nu8 b;", [1, 2]);
