@@ -112,10 +112,13 @@ internal static class StdLib
                 'f' or 'F' => value.Float.ToString("F" + (precision < 0 ? 6 : precision), CultureInfo.InvariantCulture),
                 'e' => value.Float.ToString("e" + (precision < 0 ? 6 : precision), CultureInfo.InvariantCulture),
                 'E' => value.Float.ToString("E" + (precision < 0 ? 6 : precision), CultureInfo.InvariantCulture),
+                'g' or 'G' when precision >= 0 => value.Float.ToString(kind.ToString() + Math.Max(precision, 1), CultureInfo.InvariantCulture),
                 _ => precision < 0 ? value.Float.ToString("R", CultureInfo.InvariantCulture)
                     : value.Float.ToString("F" + precision, CultureInfo.InvariantCulture),
             };
             if (forceSign && value.Float >= 0) rendered = "+" + rendered;
+            if (zeroPad && align == '\0' && rendered.Length < width)
+                rendered = rendered[0] is '-' or '+' ? rendered[0] + rendered[1..].PadLeft(width - 1, '0') : rendered.PadLeft(width, '0');
         }
         else if (numeric && kind is 'd' or 'x' or 'X' or 'o' or 'b' or 'B' or 'c' || value.Kind == ValueKind.Integer && kind == '\0')
         {

@@ -634,6 +634,7 @@ internal sealed partial class Interpreter
             case TypeKind.Alias:
             {
                 var alias = (UsingDecl)type.Def.Decl!;
+                if (alias.TemplateParams.Count > 0) break; // placed below, which binds its arguments
                 return SizeOfType(ResolveType(alias.Target!, NamespaceScope(alias.Namespace)), scope);
             }
             case TypeKind.Enum:
@@ -947,7 +948,7 @@ internal sealed partial class Interpreter
             if (baseType.Def.Kind != TypeKind.Struct) throw Fail($"'{baseRef}' cannot be inherited from", baseRef.Line, baseRef.Column);
             var baseDecl = (StructDecl)baseType.Def.Decl!;
             var baseScope = new Scope(scope) { Namespace = baseDecl.Namespace };
-            BindTemplateArguments(baseDecl.TemplateParams, baseRef.TemplateArgs, baseScope, NamespaceScope(decl.Namespace), decl.Line);
+            BindTemplateArguments(baseDecl.TemplateParams, baseRef.TemplateArgs, baseScope, scope, decl.Line);
             ExecStructBody(baseDecl, baseScope, pattern, baseType);
             foreach (var (memberName, value) in baseScope.Vars)
             {

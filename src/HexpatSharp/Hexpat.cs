@@ -26,6 +26,9 @@ public sealed class EvaluationOptions
     /// Resolves <c>#include &lt;file&gt;</c> directives.  Return <c>null</c> if the file isn't available.
     /// </summary>
     public Func<string, string?>? ResolveInclude { get; set; }
+
+    /// <summary>A copy for one evaluation, which its pragmas may change.</summary>
+    internal EvaluationOptions Copy() => (EvaluationOptions)MemberwiseClone();
 }
 
 public sealed class EvaluationResult
@@ -50,7 +53,7 @@ public static class Hexpat
 {
     public static EvaluationResult Evaluate(string source, byte[] data, EvaluationOptions? options = null)
     {
-        options ??= new EvaluationOptions();
+        options = options?.Copy() ?? new EvaluationOptions();
         var result = new EvaluationResult();
         try
         {

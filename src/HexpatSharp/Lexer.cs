@@ -262,14 +262,16 @@ public sealed class Lexer(string source)
                     {
                         var hexStart = _pos;
                         while (_pos - hexStart < 2 && System.Uri.IsHexDigit(Peek())) _pos++;
+                        if (_pos == hexStart) throw new HexpatException("'\\x' needs a hex digit", _line, _pos - _lineStart + 1);
                         sb.Append((char)Convert.ToInt32(_s[hexStart.._pos], 16));
                         break;
                     }
+                    case '\n': sb.Append(escaped); _line++; _lineStart = _pos; break;
                     default: sb.Append(escaped); break;
                 }
                 continue;
             }
-            if (c == '\n') _line++;
+            if (c == '\n') { _line++; _lineStart = _pos + 1; }
             sb.Append(c);
             _pos++;
         }
