@@ -271,9 +271,8 @@ public sealed class Lexer(string source)
                 }
                 continue;
             }
-            if (c == '\n') { _line++; _lineStart = _pos + 1; }
             sb.Append(c);
-            _pos++;
+            Advance();
         }
         return sb.ToString();
     }
