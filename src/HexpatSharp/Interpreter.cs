@@ -1,5 +1,9 @@
 namespace HexpatSharp;
 
+internal enum Flow { Normal, Break, Continue, Return }
+
+internal enum TypeKind { Builtin, Struct, Enum, Bitfield, Alias }
+
 internal sealed class TypeDef
 {
     public string Name = "";
