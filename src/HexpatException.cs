@@ -1,8 +1,12 @@
 namespace HexpatSharp;
 
 /// <summary>An error in a script or in the data it reads, with the place it was found.</summary>
-public sealed partial class HexpatException
+public sealed class HexpatException : Exception
 {
+    public int Line { get; }
+    public int Column { get; }
+    public string PlainMessage { get; }
+
     /// <summary>An error at <paramref name="line"/> and <paramref name="column"/>; line 0 means the place is not known here.</summary>
     public HexpatException(string message, int line, int column) : base(message)
     {

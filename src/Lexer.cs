@@ -20,13 +20,6 @@ public sealed class Token
     public override string ToString() => $"{Kind} '{Text}' ({Line}:{Column})";
 }
 
-public sealed partial class HexpatException : Exception
-{
-    public int Line { get; }
-    public int Column { get; }
-    public string PlainMessage { get; }
-}
-
 public sealed class Lexer(string source)
 {
     private readonly string _s = source;
