@@ -62,7 +62,7 @@ public static class Hexpat
             var program = new Parser(processed).ParseProgram();
 
             // Built-in standard library definitions, placed ahead of the script's own items.
-            var library = new Parser(new Preprocessor(null).Process(StandardLibrary)).ParseProgram();
+            var library = new Parser(new Preprocessor(null).Process(Prelude.Source)).ParseProgram();
             program.Items.InsertRange(0, library.Items);
             foreach (var (key, value) in pre.Pragmas)
                 result.Pragmas[key] = value;
@@ -81,58 +81,6 @@ public static class Hexpat
         }
         return result;
     }
-
-    private const string StandardLibrary = """
-        namespace std {
-            struct Array<T, auto Size> {
-                T data[Size];
-            };
-
-            struct ByteSizedArray<T, auto NumBytes> {
-                u64 _startAddress = $;
-                T array[while($ - _startAddress < NumBytes)];
-            };
-        }
-
-        namespace std::mem {
-            struct AlignTo<auto Alignment> {
-                padding[(Alignment - ($ % Alignment)) % Alignment];
-            } [[hidden]];
-
-            struct Bytes<auto Size> {
-                u8 bytes[Size];
-            };
-        }
-
-        namespace std::string {
-            struct NullString {
-                char string[];
-            };
-
-            struct NullString16 {
-                char16 string[];
-            };
-
-            struct SizedString<SizeType> {
-                SizeType size;
-                char string[size];
-            };
-
-            struct SizedString16<SizeType> {
-                SizeType size;
-                char16 string[size];
-            };
-        }
-
-        namespace std::ptr {
-            struct NullablePtr<T, PtrType> {
-                PtrType address;
-                if (address != 0) {
-                    T *value : PtrType @ $ - sizeof(PtrType);
-                }
-            };
-        }
-        """;
 
     // Each level of nested patterns takes stack, more so while an error unwinds through
     // it, so the interpreter gets a stack deep enough for the largest '#pragma eval_depth'.

@@ -1,5 +1,6 @@
 namespace HexpatSharp;
 
+/// <summary>The standard library's types, in the pattern language, which every script is run with.</summary>
 internal static class Prelude
 {
     public const string Source = """
