@@ -22,17 +22,17 @@ public sealed class Token
 
 public sealed class Lexer(string source)
 {
-    private readonly string _s = source;
+    private readonly string _source = source;
     private int _pos;
     private int _line = 1;
     private int _lineStart;
     private bool _atLineStart = true;
 
-    private char Peek(int offset = 0) => _pos + offset < _s.Length ? _s[_pos + offset] : '\0';
+    private char Peek(int offset = 0) => _pos + offset < _source.Length ? _source[_pos + offset] : '\0';
 
     private void Advance()
     {
-        if (_s[_pos] == '\n')
+        if (_source[_pos] == '\n')
         {
             _line++;
             _lineStart = _pos + 1;
@@ -43,7 +43,7 @@ public sealed class Lexer(string source)
 
     private void SkipTrivia()
     {
-        while (_pos < _s.Length)
+        while (_pos < _source.Length)
         {
             var c = Peek();
             switch (c)
@@ -55,12 +55,12 @@ public sealed class Lexer(string source)
                     _pos++;
                     break;
                 case '/' when Peek(1) == '/':
-                    while (_pos < _s.Length && Peek() != '\n') _pos++;
+                    while (_pos < _source.Length && Peek() != '\n') _pos++;
                     break;
                 case '/' when Peek(1) == '*':
                     _pos += 2;
-                    while (_pos < _s.Length && !(Peek() == '*' && Peek(1) == '/')) Advance();
-                    _pos = Math.Min(_pos + 2, _s.Length);
+                    while (_pos < _source.Length && !(Peek() == '*' && Peek(1) == '/')) Advance();
+                    _pos = Math.Min(_pos + 2, _source.Length);
                     break;
                 default:
                     return;
@@ -77,7 +77,7 @@ public sealed class Lexer(string source)
             var line = _line;
             var column = _pos - _lineStart + 1;
             var start = _pos;
-            if (_pos >= _s.Length)
+            if (_pos >= _source.Length)
             {
                 tokens.Add(new Token { Kind = TokenKind.End, Line = line, Column = column, Position = start });
                 return tokens;
@@ -109,7 +109,7 @@ public sealed class Lexer(string source)
         // directive runs to end of line (unless continued with a backslash)
         _pos++; // '#'
         var sb = new StringBuilder();
-        while (_pos < _s.Length && Peek() != '\n')
+        while (_pos < _source.Length && Peek() != '\n')
         {
             if (Peek() == '\\' && (Peek(1) == '\n' || (Peek(1) == '\r' && Peek(2) == '\n')))
             {
@@ -121,14 +121,14 @@ public sealed class Lexer(string source)
             }
             if (Peek() == '/' && Peek(1) == '/')
             {
-                while (_pos < _s.Length && Peek() != '\n') _pos++;
+                while (_pos < _source.Length && Peek() != '\n') _pos++;
                 break;
             }
             if (Peek() == '/' && Peek(1) == '*')
             {
                 _pos += 2;
-                while (_pos < _s.Length && !(Peek() == '*' && Peek(1) == '/')) Advance();
-                _pos = Math.Min(_pos + 2, _s.Length);
+                while (_pos < _source.Length && !(Peek() == '*' && Peek(1) == '/')) Advance();
+                _pos = Math.Min(_pos + 2, _source.Length);
                 sb.Append(' ');
                 continue;
             }
@@ -142,7 +142,7 @@ public sealed class Lexer(string source)
     {
         var start = _pos;
         while (char.IsLetterOrDigit(Peek()) || Peek() == '_') _pos++;
-        return new Token { Kind = TokenKind.Ident, Text = _s[start.._pos] };
+        return new Token { Kind = TokenKind.Ident, Text = _source[start.._pos] };
     }
 
     private Token ReadNumber()
@@ -188,21 +188,21 @@ public sealed class Lexer(string source)
             while ((System.Uri.IsHexDigit(Peek()) && (radix == 16 || char.IsAsciiDigit(Peek()))) || Peek() == '_') _pos++;
         }
 
-        var digits = _s[digitStart.._pos].Replace("_", "");
+        var digits = _source[digitStart.._pos].Replace("_", "");
         var token = new Token { Kind = isFloat ? TokenKind.Float : TokenKind.Integer };
 
         // type suffixes (u, l, f, d)
         var sufStart = _pos;
         while (Peek() is 'u' or 'U' or 'f' or 'F' or 'l' or 'L' or 'd' or 'D')
             _pos++;
-        var suffix = _s[sufStart.._pos].ToLowerInvariant();
+        var suffix = _source[sufStart.._pos].ToLowerInvariant();
         if (suffix.Contains('f') || suffix.Contains('d'))
         {
             isFloat = radix == 10;
             token.Kind = TokenKind.Float;
         }
         token.Unsigned = suffix.Contains('u');
-        token.Text = _s[start.._pos];
+        token.Text = _source[start.._pos];
 
         if (token.Kind == TokenKind.Float)
             token.FloatValue = double.Parse(digits, NumberStyles.Float, CultureInfo.InvariantCulture);
@@ -229,7 +229,7 @@ public sealed class Lexer(string source)
         _pos++; // opening
         while (true)
         {
-            if (_pos >= _s.Length)
+            if (_pos >= _source.Length)
                 throw new HexpatException("unterminated string or character literal", line, column);
             var c = Peek();
             if (c == delimiter)
@@ -256,7 +256,7 @@ public sealed class Lexer(string source)
                         var hexStart = _pos;
                         while (_pos - hexStart < 2 && System.Uri.IsHexDigit(Peek())) _pos++;
                         if (_pos == hexStart) throw new HexpatException("'\\x' needs a hex digit", _line, _pos - _lineStart + 1);
-                        sb.Append((char)Convert.ToInt32(_s[hexStart.._pos], 16));
+                        sb.Append((char)Convert.ToInt32(_source[hexStart.._pos], 16));
                         break;
                     }
                     case '\n': sb.Append(escaped); _line++; _lineStart = _pos; break;
@@ -293,12 +293,12 @@ public sealed class Lexer(string source)
     {
         foreach (var op in Operators)
         {
-            if (string.CompareOrdinal(_s, _pos, op, 0, op.Length) == 0)
+            if (string.CompareOrdinal(_source, _pos, op, 0, op.Length) == 0)
             {
                 _pos += op.Length;
                 return new Token { Kind = TokenKind.Punct, Text = op };
             }
         }
-        return new Token { Kind = TokenKind.Punct, Text = _s[_pos++].ToString() };
+        return new Token { Kind = TokenKind.Punct, Text = _source[_pos++].ToString() };
     }
 }
