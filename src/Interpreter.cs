@@ -300,7 +300,7 @@ internal sealed partial class Interpreter
         return value.Kind switch
         {
             ValueKind.String => value.Text!,
-            ValueKind.Char => ((char)(int)value.Integer).ToString(),
+            ValueKind.Char => ((char)value.Integer).ToString(),
             ValueKind.Pattern => value.Pattern!.TypeName,
             _ => value.ToString(),
         };
@@ -336,10 +336,9 @@ internal sealed partial class Interpreter
                 case "this":
                 case "parent":
                 {
-                    var thisScope = name == "this" ? scope.FindThisScope() : null;
                     if (name == "this")
                     {
-                        var owner = thisScope?.This;
+                        var owner = scope.FindThisScope()?.This;
                         if (owner == null) throw Fail("'this' can only be used inside a struct", path);
                         return Value.FromPattern(owner);
                     }
@@ -1031,8 +1030,7 @@ internal sealed partial class Interpreter
         }
         int totalBits = 0;
         LayoutBitfield(decl.Items, scope, pattern, ref totalBits);
-        int rounded = declaredSize ?? totalBits;
-        pattern.Size = (ulong)((rounded + 7) / 8);
+        pattern.Size = (ulong)(((declaredSize ?? totalBits) + 7) / 8);
         _cursor = pattern.Offset + pattern.Size;
         ApplyDeclAttributes(pattern, decl, scope);
         return pattern;
@@ -1046,8 +1044,8 @@ internal sealed partial class Interpreter
             {
                 case BitfieldIf conditional:
                 {
-                    int take = Truthy(Resolve(Eval(conditional.Condition, scope), conditional.Condition), conditional.Condition) ? 1 : 0;
-                    LayoutBitfield(take == 1 ? conditional.Then : conditional.Otherwise, scope, pattern, ref position);
+                    LayoutBitfield(Truthy(Resolve(Eval(conditional.Condition, scope), conditional.Condition), conditional.Condition)
+                        ? conditional.Then : conditional.Otherwise, scope, pattern, ref position);
                     break;
                 }
                 case BitfieldPadding padding:
@@ -1182,8 +1180,7 @@ internal sealed partial class Interpreter
             _cursor = start + totalSize;
             return array;
         }
-        ulong limit = _options.ArrayLimit;
-        try { PlaceElements(d, elementType, scope, array, limit); }
+        try { PlaceElements(d, elementType, scope, array, _options.ArrayLimit); }
         catch (HexpatException)
         {
             array.Count = (ulong)array.Elements.Count;
@@ -1476,8 +1473,7 @@ internal sealed partial class Interpreter
             if (owner.IsUnion && d.At == null)
             {
                 // In a union every member starts where the union starts
-                ulong last = _cursor;
-                _unionEnds[owner] = Math.Max(_unionEnds.GetValueOrDefault(owner), last);
+                _unionEnds[owner] = Math.Max(_unionEnds.GetValueOrDefault(owner), _cursor);
                 _cursor = unionStart;
             }
         }

@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace HexpatSharp;
 
 public sealed class Parser
@@ -1034,10 +1032,8 @@ public sealed class Parser
         {
             int s = _pos;
             var args = new List<Expr>();
-            bool saved = _noGreater;
             if (TryParseTemplateArgs(args) && AtPunct("("))
             {
-                _noGreater = saved;
                 var type = new TypeRef { Path = path, TemplateArgs = args, Line = token.Line, Column = token.Column };
                 return new TypeExpr(type) { Line = token.Line, Column = token.Column };
             }

@@ -131,7 +131,7 @@ internal static class StdLib
                 'X' => magnitude.ToString("X", CultureInfo.InvariantCulture),
                 'b' or 'B' => ToBase(magnitude, 2),
                 'o' => ToBase(magnitude, 8),
-                'c' => ((char)(int)integer).ToString(),
+                'c' => ((char)integer).ToString(),
                 _ => magnitude.ToString(CultureInfo.InvariantCulture),
             };
             var prefix = alternate ? kind == 'x' ? "0x" : kind == 'X' ? "0X" : kind == 'b' ? "0b" : kind == 'B' ? "0B" : kind == 'o' ? "0" : "" : "";

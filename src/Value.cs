@@ -10,8 +10,6 @@ public enum ValueKind { Void, Integer, Float, Boolean, Char, String, Pattern, Se
 /// </summary>
 public sealed class Value
 {
-    private static readonly Func<Value, string> s_formatValue = static (item) => item.ToString();
-
     /// <summary>This value’s runtime type.</summary>
     public ValueKind Kind { get; }
     /// <summary>The integer value, or its 0/1 for booleans and code point for characters.</summary>
@@ -65,12 +63,12 @@ public sealed class Value
     {
         ValueKind.Integer => Unsigned ? ((UInt128)Integer).ToString() : Integer.ToString(),
         ValueKind.Boolean => Integer != 0 ? "true" : "false",
-        ValueKind.Char => ((char)(int)Integer).ToString(),
+        ValueKind.Char => ((char)Integer).ToString(),
         ValueKind.Float => Float.ToString("R", CultureInfo.InvariantCulture),
         ValueKind.String => Text,
         ValueKind.Pattern => Pattern?.TypeName ?? "pattern",
         ValueKind.Section => $"section {SectionId}",
-        ValueKind.List => "[" + string.Join(", ", Items.Select(s_formatValue)) + "]",
+        ValueKind.List => "[" + string.Join(", ", Items.Select(item => item.ToString())) + "]",
         _ => "void",
     };
 
